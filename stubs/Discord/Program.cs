@@ -35,9 +35,12 @@ while (true)
 
 static void Send(Stream stream, JsonNode payload)
 {
+    // The frame goes in one write: the client drops a frame that arrives in pieces.
     var body = Encoding.UTF8.GetBytes(payload.ToJsonString());
-    var writer = new BinaryWriter(stream);
+    var frame = new MemoryStream();
+    var writer = new BinaryWriter(frame);
     writer.Write(1);
     writer.Write(body.Length);
     writer.Write(body);
+    stream.Write(frame.ToArray());
 }
