@@ -107,9 +107,9 @@ namespace RPC
         private static void HandleCommand(string input)
         {
             // Fields are split on "//", so "Hunting//Map 2//100//" gives four parts with the last
-            // one empty. Any extra "//", such as one inside a link, changes the count and the line
-            // is ignored.
-            string[] param = input.Split(new string[] { "//" }, StringSplitOptions.None);
+            // one empty. A "//" after ":", as in a link's scheme, stays inside its field; any
+            // other count of parts and the line is ignored.
+            string[] param = Regex.Split(input, "(?<!:)//");
             if (param.Length == 4)
                 SetPresence(param[0], param[1], param[2], param[3]);
         }

@@ -76,6 +76,14 @@ public class HelperTests : IDisposable
     }
 
     [Fact]
+    public void DiscordImageLinkGoesThroughTheProxy()
+    {
+        NextActivity();
+        Send("Boss//Map 3//https://cdn.discordapp.com/attachments/1/2/boss.png//Guard");
+        Assert.Equal("https://customrp.xyz/proxy/attachments/1/2/boss.png", (string?)NextActivity()["assets"]!["small_image"]);
+    }
+
+    [Fact]
     public void SecondCopyReturnsAtOnce()
     {
         NextActivity();
