@@ -97,8 +97,15 @@ namespace RPC
 
                 using StreamReader reader = new(server, Encoding.UTF8);
                 string? line = reader.ReadLine();
-                if (!string.IsNullOrEmpty(line))
-                    HandleCommand(line);
+                try
+                {
+                    if (!string.IsNullOrEmpty(line))
+                        HandleCommand(line);
+                }
+                catch (DiscordRPC.Exceptions.StringOutOfRangeException e)
+                {
+                    Console.Error.WriteLine(e.Message);
+                }
 
                 Thread.Sleep(10);
             }

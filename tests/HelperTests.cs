@@ -76,6 +76,15 @@ public class HelperTests : IDisposable
     }
 
     [Fact]
+    public void LineThePresenceRefusesLeavesLaterLinesShown()
+    {
+        NextActivity();
+        Send(new string('a', 200) + "//Map 2//100//");
+        Send("Boss//Map 3//100//Guard");
+        Assert.Equal("Boss", (string?)NextActivity()["details"]);
+    }
+
+    [Fact]
     public void DiscordImageLinkGoesThroughTheProxy()
     {
         NextActivity();
