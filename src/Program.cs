@@ -15,7 +15,7 @@ namespace RPC
     {
         private static DiscordRpcClient Client;
 
-        private static void SetPresence(string Details, string State, string keyImage, string TextImage)
+        private static void SetPresence(string details, string state, string smallImageKey, string smallImageText)
         {
             static string? Proxify(string? key)
             {
@@ -33,8 +33,8 @@ namespace RPC
             RichPresence presence = new RichPresence()
             {
                 Type = ActivityType.Playing,
-                Details = Details,
-                State = State,
+                Details = details,
+                State = state,
                 Party = new Party()
                 {
                     ID = "",
@@ -45,8 +45,8 @@ namespace RPC
 
             presence.Assets = new Assets()
             {
-                SmallImageKey = keyImage,
-                SmallImageText = TextImage,
+                SmallImageKey = smallImageKey,
+                SmallImageText = smallImageText,
                 LargeImageKey = "logo",
                 LargeImageText = "#1 Conquer Private Server"
             };
